@@ -23,13 +23,16 @@ ItemDrop.ItemData Item(string prefab, Skills.SkillType skill, ItemDrop.ItemData.
     objectDB.m_items.Add(drop.gameObject);
     return drop.m_itemData;
 }
-Item("KnifeFlint", Skills.SkillType.Knives, ItemDrop.ItemData.ItemType.OneHandedWeapon, new Attack(), new Attack());
+Attack knifeSecondary = new Attack();
+Item("KnifeFlint", Skills.SkillType.Knives, ItemDrop.ItemData.ItemType.OneHandedWeapon, new Attack(), knifeSecondary);
 ItemDrop.ItemData staff = Item("StaffLightning", Skills.SkillType.ElementalMagic, ItemDrop.ItemData.ItemType.TwoHandedWeapon,
     new Attack { m_requiresReload = true, m_reloadTime = 2f, m_reloadEitrDrain = 10f });
 Item("CrossbowArbalest", Skills.SkillType.Crossbows, ItemDrop.ItemData.ItemType.Bow,
     new Attack { m_requiresReload = true, m_reloadTime = 3f });
 Item("BowFineWood", Skills.SkillType.Bows, ItemDrop.ItemData.ItemType.Bow, new Attack());
 database.SetActive(true);
+Console.WriteLine("secondary attacks: " + string.Join(", ", objectDB.m_items.Select(item => item.name + " " +
+    (item.GetComponent<ItemDrop>().m_itemData.m_shared.m_secondaryAttack is Attack secondary ? secondary == knifeSecondary ? "own" : "kick copy" : "none"))));
 
 GameObject playerObject = new GameObject("Player");
 playerObject.AddComponent<Skills>().GetSkill(Skills.SkillType.ElementalMagic).m_level = level;

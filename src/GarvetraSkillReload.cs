@@ -566,3 +566,16 @@ static class GarvetraReloadEitrPatch
         _changed = false;
     }
 }
+
+/// <summary>
+/// Harmony patch for ObjectDB.Awake.
+/// </summary>
+[HarmonyPatch(typeof(ObjectDB), "Awake")]
+static class ObjectDBAwakePatch
+{
+    static void Postfix(ObjectDB __instance)
+    {
+        // Gives the kick secondary once the item database has started.
+        GarvetraSkillReloadPlugin.ConfigureWeapons(__instance);
+    }
+}

@@ -85,7 +85,7 @@ public class PluginTests
         string log = Console(() => plugin = (_host = new GameObject("BepInEx_Manager")).AddComponent<GarvetraSkillReloadPlugin>());
 
         Assert.Contains("Garvetra Skill Reload loaded.", log);
-        Assert.Equal(7, new Harmony(GarvetraSkillReloadPlugin.PluginGuid).GetPatchedMethods().Count());
+        Assert.Equal(8, new Harmony(GarvetraSkillReloadPlugin.PluginGuid).GetPatchedMethods().Count());
         ConfigFile config = plugin.Config;
         Assert.True(config.Bind("Weapons", "MagicWeapons", false, "").Value);
         Assert.True(config.Bind("Weapons", "Bows", false, "").Value);
@@ -266,5 +266,34 @@ public class PluginTests
         shield.m_levelUpSkillOnBreak = Skills.SkillType.None;
         shield.IsDone();
         Assert.Equal(2f, bloodMagic.m_accumulator);
+    }
+
+    private static void StartDatabase(params ItemDrop.ItemData[] items)
+    {
+        GameObject database = new GameObject("ObjectDB");
+        database.SetActive(false);
+        database.AddComponent<ObjectDB>().m_items.AddRange(items.Select(item => item.m_dropPrefab));
+        database.SetActive(true);
+    }
+
+    [Fact]
+    public void DatabaseStartGivesWeaponsWithoutASecondaryOneCopyOfTheKnifeSecondary()
+    {
+        Attack kick = new Attack(), own = new Attack();
+        ItemDrop.ItemData knife = Item("KnifeFlint", Skills.SkillType.Knives, new Attack(), kick);
+        ItemDrop.ItemData sword = Item("SwordIron", Skills.SkillType.Swords, new Attack(), own);
+        ItemDrop.ItemData armor = Item("ArmorLeather", Skills.SkillType.None, null);
+
+        StartDatabase(_bow, knife, _staff, sword, armor);
+
+        Assert.NotNull(_bow.m_shared.m_secondaryAttack);
+        Assert.NotSame(kick, _bow.m_shared.m_secondaryAttack);
+        Assert.Same(_bow.m_shared.m_secondaryAttack, _staff.m_shared.m_secondaryAttack);
+        Assert.Same(kick, knife.m_shared.m_secondaryAttack);
+        Assert.Same(own, sword.m_shared.m_secondaryAttack);
+        Assert.Null(armor.m_shared.m_secondaryAttack);
+
+        Assert.Contains("Expected unarmed kick attack not found.", Console(() => StartDatabase(_crossbow)));
+        Assert.Null(_crossbow.m_shared.m_secondaryAttack);
     }
 }
