@@ -51,7 +51,7 @@ namespace BepInEx.Logging
     {
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
         public string SourceName { get; }
-        public void LogInfo(object data) => Console.WriteLine($"[Info   :{SourceName}] {data}");
-        public void LogWarning(object data) => Console.WriteLine($"[Warning:{SourceName}] {data}");
+        public void LogInfo(object data) => Console.WriteLine($"[Info] {SourceName}: {data}");
+        public void LogWarning(object data) => Console.WriteLine($"[Warning] {SourceName}: {data}");
     }
 }

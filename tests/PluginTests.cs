@@ -17,13 +17,13 @@ namespace GarvetraSkillReload.Tests;
 /// </summary>
 public class PluginTests
 {
-    private static GameObject _host;
+    private static GameObject _host = new GameObject("BepInEx_Manager");
     private readonly Player _player;
     private readonly ItemDrop.ItemData _staff = Item("StaffLightning", Skills.SkillType.ElementalMagic, Reloading(2f, 10f));
     private readonly ItemDrop.ItemData _crossbow = Item("Arbalest", Skills.SkillType.Crossbows, Reloading(3f, 5f));
     private readonly ItemDrop.ItemData _bow = Item("Bow", Skills.SkillType.Bows, new Attack());
 
-    static PluginTests() => _host = Load();
+    static PluginTests() => _host.AddComponent<GarvetraSkillReloadPlugin>();
 
     public PluginTests()
     {
@@ -31,14 +31,6 @@ public class PluginTests
         GarvetraSkillReloadPlugin.ReloadRequested = false;
         Time.deltaTime = 0.5f;
         _player = Spawn<Player>("Player");
-        Player.m_localPlayer = _player;
-    }
-
-    private static GameObject Load()
-    {
-        GameObject host = new GameObject("BepInEx_Manager");
-        host.AddComponent<GarvetraSkillReloadPlugin>();
-        return host;
     }
 
     private static T Spawn<T>(string name) where T : Character, new()
