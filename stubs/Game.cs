@@ -189,11 +189,10 @@ public static class InventoryGui
 
 public class ObjectDB : MonoBehaviour
 {
-    public static ObjectDB instance;
     public List<GameObject> m_items = new List<GameObject>();
 
-    /// <summary>The item database's start.</summary>
-    private void Awake() => instance = this;
+    /// <summary>The item database's start; the items are in place by then.</summary>
+    private void Awake() { }
 }
 
 public class Aoe : MonoBehaviour
