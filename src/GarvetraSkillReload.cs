@@ -24,9 +24,9 @@ public sealed class GarvetraSkillReloadPlugin : BaseUnityPlugin
     public static ManualLogSource logger = BepInEx.Logging.Logger.CreateLogSource(PluginName);
 
     private Harmony _harmony = null!;
-    private ConfigEntry<bool> AffectMagic = null!;
-    private ConfigEntry<bool> AffectBows = null!;
-    private ConfigEntry<bool> AffectCrossbows = null!;
+    private static ConfigEntry<bool> AffectMagic = null!;
+    private static ConfigEntry<bool> AffectBows = null!;
+    private static ConfigEntry<bool> AffectCrossbows = null!;
     private ConfigEntry<float> StaminaCost = null!;
     private ConfigEntry<float> KickRange = null!;
 
@@ -176,14 +176,19 @@ public sealed class GarvetraSkillReloadPlugin : BaseUnityPlugin
                 shared.m_itemType == ItemDrop.ItemData.ItemType.Bow ||
                 shared.m_skillType == Skills.SkillType.Bows;
 
-            bool isMagic = shared.m_skillType == Skills.SkillType.Crossbows;
+            bool isCrossbow = shared.m_skillType == Skills.SkillType.Crossbows;
 
-            bool isOneHanded =
+            bool isMagic =
                 shared.m_skillType == Skills.SkillType.ElementalMagic ||
                 shared.m_skillType == Skills.SkillType.BloodMagic;
 
             // Items that already have a secondary attack keep it, and items with no primary attack
-            // are left unchanged.
+            // or of a kind whose Weapons setting is off are left unchanged.
+            if ((isRanged && !AffectBows.Value) || (isCrossbow && !AffectCrossbows.Value) || (isMagic && !AffectMagic.Value))
+            {
+                continue;
+            }
+
             if (shared.m_secondaryAttack != null)
             {
                 continue;
@@ -291,7 +296,10 @@ static class AoeOnHitPatch
                 owner.RaiseSkill(skill, 0.5f);
             }
 
-            owner.AddAdrenaline(3f);
+            if (owner)
+            {
+                owner.AddAdrenaline(3f);
+            }
         }
     }
 }

@@ -210,6 +210,8 @@ public class PluginTests
         Assert.True(aoe.OnHit(barrel.AddComponent<Collider>(), default));
         Assert.Equal(0f, _player.GetSkills().GetSkill(Skills.SkillType.Bows).m_accumulator);
         Assert.Equal(6f, _player.m_adrenaline);
+
+        Assert.True(new GameObject("Trap").AddComponent<Aoe>().OnHit(target, default));
     }
 
     private sealed class Barrel : MonoBehaviour, IDestructible { }
@@ -284,6 +286,12 @@ public class PluginTests
         Assert.Same(kick, knife.m_shared.m_secondaryAttack);
         Assert.Same(own, sword.m_shared.m_secondaryAttack);
         Assert.Null(armor.m_shared.m_secondaryAttack);
+
+        ConfigEntry<bool> bows = _host.GetComponent<GarvetraSkillReloadPlugin>().Config.Bind("Weapons", "Bows", true, "");
+        ItemDrop.ItemData longbow = Item("BowHuntsman", Skills.SkillType.Bows, new Attack());
+        bows.Value = false;
+        try { StartDatabase(knife, longbow); } finally { bows.Value = true; }
+        Assert.Null(longbow.m_shared.m_secondaryAttack);
 
         Assert.Contains("Expected unarmed kick attack not found.", Console(() => StartDatabase(_crossbow)));
         Assert.Null(_crossbow.m_shared.m_secondaryAttack);
