@@ -374,7 +374,7 @@ static class SkillsOnDeathPatch
 [HarmonyPatch(typeof(SE_Shield), "IsDone")]
 static class BloodMagicLevelingPatch
 {
-    static readonly FieldInfo m_damaged =
+    static readonly FieldInfo m_damage =
         AccessTools.Field(typeof(SE_Shield), "m_damage");
 
     static readonly FieldInfo m_totalAbsorbDamage =
@@ -410,7 +410,7 @@ static class BloodMagicLevelingPatch
         if (!tameable || !monsterAI) return;
         // Continues only when the damage taken is greater than the shield can absorb, meaning the
         // shield broke.
-        if (!((float)m_damaged.GetValue(__instance) >
+        if (!((float)m_damage.GetValue(__instance) >
               (float)m_totalAbsorbDamage.GetValue(__instance))) return;
 
         if (__instance.m_levelUpSkillOnBreak == Skills.SkillType.None) return;
@@ -527,15 +527,15 @@ static class GarvetraReloadEitrPatch
         // weapon.
         _changed = false;
 
-        bool isGarvetraCrossbow =
+        bool isGarvetra =
             GarvetraScaling.IsGarvetra(weapon) &&
             weapon.m_shared?.m_attack != null;
-        bool isMagicCrossbow =
+        bool isReloadCrossbow =
             weapon.m_shared.m_skillType == Skills.SkillType.Crossbows &&
             weapon.m_shared.m_attack.m_requiresReload;
-        if (!isGarvetraCrossbow && !isMagicCrossbow) return true;
+        if (!isGarvetra && !isReloadCrossbow) return true;
         // Store original
-        if (isGarvetraCrossbow)
+        if (isGarvetra)
         {
             _originalDrain = weapon.m_shared.m_attack.m_reloadEitrDrain;
 
