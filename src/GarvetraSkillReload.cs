@@ -265,7 +265,7 @@ static class AoeOnHitPatch
             __instance.m_skill;
         // If the area effect has no skill of its own, the skill type of the weapon that created it
         // is used.
-        if (skill == Skills.SkillType.All || skill == 0)
+        if (skill == Skills.SkillType.All || skill == Skills.SkillType.None)
         {
             ItemDrop.ItemData weapon =
                 (ItemDrop.ItemData)m_itemData.GetValue(__instance);
@@ -290,7 +290,7 @@ static class AoeOnHitPatch
                 (bool)m_gaveSkill.GetValue(__instance) &&
                 owner &&
                 skill != Skills.SkillType.All &&
-                skill != 0 &&
+                skill != Skills.SkillType.None &&
                 __instance.m_canRaiseSkill)
             {
                 owner.RaiseSkill(skill, 0.5f);
