@@ -417,7 +417,7 @@ static class BloodMagicLevelingPatch
 
         // The skill is raised for the character the creature follows, not for the creature itself.
         GameObject followTarget = monsterAI.GetFollowTarget();
-        if (!followTarget || !followTarget) return;
+        if (!followTarget) return;
 
         Character owner = followTarget.GetComponent<Character>();
         if (owner == null) return;
@@ -443,8 +443,7 @@ static class GarvetraReloadDurationPatch
         if (!GarvetraScaling.IsGarvetra(__instance)) return;
 
 
-        float scalePercent = GarvetraSkillReloadPlugin.MaxReductionPercent.Value;
-        float reduction = GarvetraScaling.Reduction(scalePercent);
+        float reduction = GarvetraScaling.Reduction(GarvetraSkillReloadPlugin.MaxReductionPercent.Value);
         // The result never drops below 0.05 s. Example: base 2.5 s, 50% max reduction, level 50
         // gives 2.5 × (1 − 0.25) = 1.875 s.
         __result = Mathf.Max(
