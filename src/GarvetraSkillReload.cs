@@ -234,9 +234,8 @@ internal static class GarvetraScaling
 }
 
 /// <summary>
-/// Harmony patch for the Aeoe class
-/// The method awards/raises the offending/weilding skill 
-/// 
+/// Harmony patch for Aoe.OnHit.
+/// Raises the wielding owner's skill and adrenaline when an area hit lands on a character.
 /// </summary>
 [HarmonyPatch(typeof(Aoe), "OnHit")]
 static class AoeOnHitPatch
@@ -309,7 +308,7 @@ static class AoeOnHitPatch
 /// </summary>
 internal static class ExcludeLifeSkillDeathLowering
 {
-    // Skills that should NOT lose procation on death
+    // Skills that should NOT lose progress on death
     private static readonly List<Skills.SkillType> LifeSkills = new List<Skills.SkillType>
     {
         Skills.SkillType.Cooking,
@@ -369,7 +368,7 @@ static class SkillsOnDeathPatch
 }
 
 /// <summary>
-/// Harmony patch for BloodMagicLevelingPatch class.
+/// Harmony patch for SE_Shield.IsDone.
 /// </summary>
 [HarmonyPatch(typeof(SE_Shield), "IsDone")]
 static class BloodMagicLevelingPatch
@@ -433,7 +432,7 @@ static class BloodMagicLevelingPatch
 }
 
 /// <summary>
-/// Harmony patch for GarvetraReloadDurationPatch class.
+/// Harmony patch for ItemDrop.ItemData.GetWeaponLoadingTime.
 /// </summary>
 [HarmonyPatch(typeof(ItemDrop.ItemData), "GetWeaponLoadingTime")]
 static class GarvetraReloadDurationPatch
@@ -453,7 +452,7 @@ static class GarvetraReloadDurationPatch
 }
 
 /// <summary>
-/// Harmony patch for GarvetraHideHandItemsPatch class.
+/// Harmony patch for Humanoid.HideHandItems.
 /// </summary>
 [HarmonyPatch(typeof(Humanoid), "HideHandItems")]
 static class GarvetraHideHandItemsPatch
@@ -479,7 +478,7 @@ static class GarvetraHideHandItemsPatch
 
 
 /// <summary>
-/// Harmony patch for GarvetraEquipItemPatch class.
+/// Harmony patch for Humanoid.EquipItem.
 /// </summary>
 [HarmonyPatch(typeof(Humanoid), "EquipItem")]
 static class GarvetraEquipItemPatch
@@ -512,7 +511,7 @@ static class GarvetraEquipItemPatch
 }
 
 /// <summary>
-/// Harmony patch for GarvetraReloadEitrPatch class.
+/// Harmony patch for Player.UpdateWeaponLoading.
 /// </summary>
 [HarmonyPatch(typeof(Player), "UpdateWeaponLoading")]
 static class GarvetraReloadEitrPatch
